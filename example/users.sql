@@ -1,0 +1,2 @@
+INSERT INTO SAFUser (Name) VALUES (N'saf')
+GO
