@@ -11,7 +11,7 @@ namespace SAFSQLServerNET
     public class SAFSQLField : ISAFField, ICloneable
     {
         // Boolean Attributes
-        private readonly Dictionary<ISAFFieldAttributeEnum, bool> _boolAttributes;
+        private Dictionary<ISAFFieldAttributeEnum, bool> _boolAttributes;
         private SAFTypeLib.ISAFProperty _linkProperty;
 
         // String Attributes
@@ -35,12 +35,12 @@ namespace SAFSQLServerNET
         /// <inheritdoc />
         public ISAFField Clone(string name)
         {
-            // MemberwiseClone shares the attribute dictionary with the source field. A later
-            // set_Attributes on either copy changes the boolean flags of both.
+            // The clone gets its own copy of the boolean flags, so set_Attributes on one copy
+            // leaves the other alone.
             SAFSQLField c = (SAFSQLField) MemberwiseClone();
             c.Name = name;
-            // Only the link property is given its own copy, and only if one has already been
-            // created.
+            c._boolAttributes = new Dictionary<ISAFFieldAttributeEnum, bool>(_boolAttributes);
+            // The link property is given its own copy too, if one has already been created.
             if (_linkProperty != null) c.LinkProperty = new SAFSQLProperty(_linkProperty);
             return c;
         }

@@ -70,7 +70,7 @@ namespace SAFSQLServerNET
         {
             // Each field is cloned under its own Name but stored under the old key. These differ
             // only by case, because Add keys by Name.
-            return new SAFSQLFields(_colFields.ToDictionary(i => i.Key, i => i.Value.Clone(i.Value.Name)));
+            return new SAFSQLFields(_colFields.ToDictionary(i => i.Key, i => i.Value.Clone(i.Value.Name), StringComparer.OrdinalIgnoreCase));
         }
 
         /// <inheritdoc />
