@@ -345,7 +345,7 @@ namespace SAFSQLServerNET
                         --chPos;
                         // A trailing separator is removed and chPos is moved back once more, so
                         // "12," parses as 12 and the "," is read again as the next token.
-                        if (token[token.Length - 1] == ',')
+                        if (sExpression[chPos] == ',')
                         {
                             token = token.Substring(0, token.Length - 1);
                             --chPos;
@@ -393,7 +393,6 @@ namespace SAFSQLServerNET
                                 if ((ch == '\"' || ch == '\'') && ch == quoteChar && sExpression[chPos + 1] == quoteChar)
                                 {
                                     ++chPos;
-                                    token += ch;
                                 }
 
                                 ++chPos;
@@ -440,14 +439,13 @@ namespace SAFSQLServerNET
                             ch = sExpression[chPos];
                             while (ch != '#')
                             {
-                                // This check can never be true, because the while test already
-                                // read sExpression[chPos]. A missing closing "#" instead throws
-                                // IndexOutOfRangeException from the index inside the loop.
+                                ++chPos; token += ch;
+                                // Running off the end before a closing "#" is an invalid date
+                                // constant.
                                 if (chPos >= sExpression.Length)
                                 {
                                     _errMsg = "Invalid date constant"; throw (new Exception(_errMsg));
                                 }
-                                ++chPos; token += ch;
                                 ch = sExpression[chPos];
                             }
                         }
@@ -475,7 +473,7 @@ namespace SAFSQLServerNET
                     default:
                         // An "N" or "n" directly before a quote is skipped, so N'abc' is read as
                         // the plain string 'abc'.
-                        if ((ch == 'n' || ch == 'N') && sExpression.Length >= (chPos + 1))
+                        if ((ch == 'n' || ch == 'N') && sExpression.Length > (chPos + 1))
                         {
                             if (sExpression[chPos + 1] == '\'' || sExpression[chPos + 1] == '\"')
                             {
@@ -539,13 +537,15 @@ namespace SAFSQLServerNET
                                         state = StateEnum.StateInlist;
                                         break;
                                     // These three functions are added to the output directly and
-                                    // get no open-bracket marker and no bracketCount increase.
-                                    // Their "(" is then read as an ordinary bracket.
+                                    // get no open-bracket marker. Their "(" is taken with the name
+                                    // and, in infix mode, counted, so that their ")" closes it.
                                     case EvalObjEnum.evalFuncDateAdd:
                                     case EvalObjEnum.evalFuncCoalesce:
                                     case EvalObjEnum.evalFuncRound:
                                         _parseResult.Add(st);
                                         state = StateEnum.StateOperator;
+                                        if (!toPostFix)
+                                            ++bracketCount;
                                         break;
                                     // NOT and EXCL are prefix operators. They wait on the stack
                                     // until their operand is complete.
@@ -617,6 +617,10 @@ namespace SAFSQLServerNET
                         {
                             st = new EvalToken(EvalObjEnum.evalFuncComma);
                             _parseResult.Add(st);
+                            // The next argument or list item is expected; an IN list keeps its
+                            // state.
+                            if (state != StateEnum.StateInlist)
+                                state = StateEnum.StateOperator;
                         }
                         else
                         {
@@ -664,12 +668,8 @@ namespace SAFSQLServerNET
                                 case "NOW":
                                 case "DATE":
                                     // NOW() and DATE() written as symbols become date constants
-                                    // holding today's date with no time part. NOW( is usually
-                                    // caught earlier by IsToken as evalFuncToday, and that token
-                                    // is not handled by the switch above, so it throws "Operand
-                                    // expected" or is treated as a binary operator, depending on
-                                    // the state.
-                                    if (sExpression.Substring(chPos, 2) == "()")
+                                    // holding today's date with no time part.
+                                    if (chPos + 2 <= sExpression.Length && sExpression.Substring(chPos, 2) == "()")
                                     {
                                         st.ObjType = EvalObjEnum.evalConstDate;
                                         st.DateVal = DateTime.Today;
@@ -767,14 +767,14 @@ namespace SAFSQLServerNET
 
         /// <summary>
         /// Matches a keyword or function name at pos and moves pos to its last significant
-        /// character, so the caller's ++ steps past it. Function names are matched with their "("
-        /// but pos is left on the "(", so it is read next as a bracket. Keywords such as "AND "
-        /// need a trailing space, and the space is left behind. Each Substring throws
-        /// ArgumentOutOfRangeException when the text is shorter than the pattern, so a short
-        /// trailing word like "a" near the end of the input throws.
+        /// character, so the caller's ++ steps past it. Function names are matched with their "(",
+        /// and pos is left on the "(", so the function token stands for it. Keywords such as "AND "
+        /// need a trailing space, and the space is left behind. The text is padded with NUL
+        /// characters, so a pattern longer than what is left never matches.
         /// </summary>
         private static EvalObjEnum IsToken(string expr, ref int pos)
         {
+            expr = expr.PadRight(pos + 10, '\0');
             switch (expr[pos])
             {
                 case 'A':
@@ -940,7 +940,7 @@ namespace SAFSQLServerNET
                         return EvalObjEnum.evalOpIs;
                     }
 
-                    if (expr.Substring(pos, 7).Equals("INSULL(", StringComparison.OrdinalIgnoreCase))
+                    if (expr.Substring(pos, 7).Equals("ISNULL(", StringComparison.OrdinalIgnoreCase))
                     {
                         pos = pos + 6;
                         return EvalObjEnum.evalFuncInsul;
@@ -1015,11 +1015,6 @@ namespace SAFSQLServerNET
                     {
                         pos = pos + 2;
                         return EvalObjEnum.evalOpNot;
-                    }
-                    if (expr.Substring(pos, 4).Equals("NOW(", StringComparison.OrdinalIgnoreCase))
-                    {
-                        pos = pos + 3;
-                        return EvalObjEnum.evalFuncToday;
                     }
 
                     break;
