@@ -79,7 +79,7 @@ namespace SAFSQLServerNET
                 _parent = value;
                 // The language is read from the parent when the parent is set; a null value throws
                 // here.
-                _defaultLanguage = (SAFLanguageEnum)_parent.get_Attributes(SAFServerAttributeEnum.DefaultLanguage);
+                SQLGlobals.DefaultLang = _defaultLanguage = (SAFLanguageEnum)_parent.get_Attributes(SAFServerAttributeEnum.DefaultLanguage);
             }
         }
 
@@ -132,7 +132,7 @@ namespace SAFSQLServerNET
             {
                 // The option is read as an int, so only the whole-day part of the OLE date counts;
                 // if reading it fails, the OLE date origin is returned.
-                return DateTime.FromOADate((int)GetOption(0, "Database", "LastUpdate", 0));
+                return DateTime.FromOADate(IntOption(0, "Database", "LastUpdate", 0));
             }
             catch (Exception)
             {
@@ -626,10 +626,10 @@ namespace SAFSQLServerNET
                             };
 
                         // Descriptions are appended to each other with no separator, while record
-                        // ID, date and name keep only the latest call's values.
+                        // ID, date and name keep only the latest call's values. A docDate of 0 gives no date.
                         logInfo.Desc += description;                                    // concatenate the messages saving the previous message
                         logInfo.RecID = recID;
-                        logInfo.DocDate = DateTime.FromOADate(docDate);
+                        logInfo.DocDate = docDate == 0 ? DateTime.MinValue : DateTime.FromOADate(docDate);
                         logInfo.Name = name;
 
                         _logInfo[Tuple.Create(logInfo.SAFType, logInfo.Action)] = logInfo;
@@ -662,28 +662,28 @@ namespace SAFSQLServerNET
         public bool SetOption(int optionUserID, string category, string name, object optValue, bool userOnly = false)
         {
             // save an option value
-            return SetUniversalOption(_safOption, "SAFOption", optionUserID, category, name, optValue, userOnly);
+            return SetUniversalOption(ref _safOption, "SAFOption", optionUserID, category, name, optValue, userOnly);
         }
 
         public object GetOption(int optionUserID, string category, string name, object defValue, bool userOnly = false)
         {
             //Returns an option for a specific user. If the option is not found for that user, the option for user 0 is returned. defValue is the value to be returned in case the option is not found, either for the specific user or the default user.
-            return GetUniversalOption(_safOption, "SAFOption", optionUserID, category, name, defValue, userOnly);
+            return GetUniversalOption(ref _safOption, "SAFOption", optionUserID, category, name, defValue, userOnly);
         }
 
         public bool SetUserOption(int optionUserID, string category, string name, object optValue, bool userOnly = false)
         {
             // save an user option value
-            return SetUniversalOption(_safUserOption, "SAFUserOption", optionUserID, category, name, optValue, userOnly);
+            return SetUniversalOption(ref _safUserOption, "SAFUserOption", optionUserID, category, name, optValue, userOnly);
         }
 
         public object GetUserOption(int optionUserID, string category, string name, object defValue, bool userOnly = false)
         {
             //Returns an user option for a specific user. If the option is not found for that user, the option for user 0 is returned. defValue is the value to be returned in case the option is not found, either for the specific user or the default user.
-            return GetUniversalOption(_safUserOption, "SAFUserOption", optionUserID, category, name, defValue, userOnly);
+            return GetUniversalOption(ref _safUserOption, "SAFUserOption", optionUserID, category, name, defValue, userOnly);
         }
 
-        private object GetUniversalOption(DataView safOption, string table, int optionUserID, string category, string name, object defValue, bool userOnly = false)
+        private object GetUniversalOption(ref DataView safOption, string table, int optionUserID, string category, string name, object defValue, bool userOnly = false)
         {
             // if we don't know the username, then we don't have the IDSAFUser to fetch the options from / save them to
 
@@ -700,8 +700,8 @@ namespace SAFSQLServerNET
                     return res;
             }
 
-            // The view is assigned only to the local parameter, so the fields this is called with
-            // stay null and the table is reloaded on every call.
+            // The view is loaded into the cache field that is passed in, and kept until
+            // ResetOptions.
             if (safOption == null)
                 safOption = ExecuteDataView("SELECT * FROM " + table + " WHERE isnull(IDSAFUser, " + UserID + ") = " + UserID);
 
@@ -720,7 +720,7 @@ namespace SAFSQLServerNET
             return safOption.Count == 0 || string.IsNullOrWhiteSpace((string)safOption[0]["OptValue"]) ? defValue : safOption[0]["OptValue"];
         }
 
-        private bool SetUniversalOption(DataView safOption, string table, int optionUserID, string category, string name, object optValue, bool userOnly = false)
+        private bool SetUniversalOption(ref DataView safOption, string table, int optionUserID, string category, string name, object optValue, bool userOnly = false)
         {
             // if we don't know the username, then we don't have the IDSAFUser to fetch the options from / save them to
 
@@ -973,10 +973,9 @@ namespace SAFSQLServerNET
 
                     return true;
 
-                // This case calls itself with the same name, so it never returns and ends in a
-                // stack overflow.
+                // Recomputes the balances, as Update_DCurBalance does.
                 case "Update_DCurPosBalance":
-                    Execute("Update_DCurPosBalance", null);
+                    Execute("Update_DCurBalance", null);
                     return true;
 
                 case "Update_DCurBalance":
@@ -1108,7 +1107,7 @@ namespace SAFSQLServerNET
                     break;
 
                 case ISAFConnectAttributeEnum.DefaultLanguage:
-                    _defaultLanguage = (SAFLanguageEnum)value;
+                    SQLGlobals.DefaultLang = _defaultLanguage = (SAFLanguageEnum)value;
                     break;
 
                 case ISAFConnectAttributeEnum.Callback:

@@ -93,6 +93,11 @@ namespace SAFSQLServerNET.Tests
                 return Command(connection, sql, values).ExecuteScalar();
         }
 
+        public int Count(string table, string where, params object[] values)
+        {
+            return Convert.ToInt32(Scalar($"SELECT COUNT(*) FROM {table} WHERE {where}", values));
+        }
+
         public List<object[]> Rows(string sql, params object[] values)
         {
             var rows = new List<object[]>();
