@@ -626,7 +626,8 @@ namespace SAFSQLServerNET
                             };
 
                         // Descriptions are appended to each other with no separator, while record
-                        // ID, date and name keep only the latest call's values. A docDate of 0 gives no date.
+                        // ID, date and name keep only the latest call's values. A docDate of 0
+                        // gives no date.
                         logInfo.Desc += description;                                    // concatenate the messages saving the previous message
                         logInfo.RecID = recID;
                         logInfo.DocDate = docDate == 0 ? DateTime.MinValue : DateTime.FromOADate(docDate);

@@ -68,26 +68,25 @@ namespace SqlServerStandIn
             return connection;
         }
 
+        private static SqliteCommand Command(SqliteConnection connection, string sql, (string, object)[] parameters)
+        {
+            var command = connection.CreateCommand();
+            command.CommandText = sql;
+            foreach (var (name, value) in parameters)
+                command.Parameters.AddWithValue(name, value ?? DBNull.Value);
+            return command;
+        }
+
         private static int Run(SqliteConnection connection, string sql, params (string, object)[] parameters)
         {
-            using (var command = connection.CreateCommand())
-            {
-                command.CommandText = sql;
-                foreach (var (name, value) in parameters)
-                    command.Parameters.AddWithValue(name, value ?? DBNull.Value);
+            using (var command = Command(connection, sql, parameters))
                 return command.ExecuteNonQuery();
-            }
         }
 
         private static object Scalar(SqliteConnection connection, string sql, params (string, object)[] parameters)
         {
-            using (var command = connection.CreateCommand())
-            {
-                command.CommandText = sql;
-                foreach (var (name, value) in parameters)
-                    command.Parameters.AddWithValue(name, value ?? DBNull.Value);
+            using (var command = Command(connection, sql, parameters))
                 return command.ExecuteScalar();
-            }
         }
 
         public bool DatabaseExists(string name)
@@ -271,18 +270,14 @@ namespace SqlServerStandIn
                     return;
             }
             string declared = null, body = null;
-            using (var command = connection.CreateCommand())
-            {
-                command.CommandText = "SELECT parameters, body FROM sys.procedures WHERE db = $db AND name = $name";
-                command.Parameters.AddWithValue("$db", session.Database);
-                command.Parameters.AddWithValue("$name", name);
-                using (var reader = command.ExecuteReader())
-                    if (reader.Read())
-                    {
-                        declared = reader.GetString(0);
-                        body = reader.GetString(1);
-                    }
-            }
+            using (var command = Command(connection, "SELECT parameters, body FROM sys.procedures WHERE db = $db AND name = $name",
+                       new (string, object)[] { ("$db", session.Database), ("$name", name) }))
+            using (var reader = command.ExecuteReader())
+                if (reader.Read())
+                {
+                    declared = reader.GetString(0);
+                    body = reader.GetString(1);
+                }
             if (body == null)
                 throw new SqlError(2812, $"Could not find stored procedure '{name}'.");
             var names = declared.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
@@ -360,7 +355,7 @@ namespace SqlServerStandIn
                 }
                 catch (SqliteException e)
                 {
-                    var match = Regex.Match(e.Message, @"no such (?:table|view): (\S+)");
+                    var match = Regex.Match(e.Message, @"no such (?:table|view): ([\w.]+)");
                     throw match.Success ? new SqlError(208, $"Invalid object name '{match.Groups[1].Value}'.") : new SqlError(102, e.Message);
                 }
             }
