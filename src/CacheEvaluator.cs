@@ -57,10 +57,9 @@ namespace SAFSQLServerNET
                 switch (ch)
                 {
                     case '(':
-                        // A parenthesis right after a value, as in "a (b)", is rejected. Function
-                        // calls never get here, because IsToken consumes the name up to but not
-                        // including its "(", and that "(" is then read here with state
-                        // StateOperator.
+                        // A parenthesis right after a value, as in "a (b)", is rejected. The "("
+                        // of a function call never gets here, because IsToken takes it with the
+                        // name.
                         if (state == StateEnum.StateOperand)
                         {
                             _errMsg = "Operator expected"; throw (new Exception(_errMsg));

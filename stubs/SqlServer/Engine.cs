@@ -318,7 +318,6 @@ namespace SqlServerStandIn
                 {
                     using (var reader = command.ExecuteReader())
                     {
-                        var affected = 0L;
                         do
                         {
                             if (reader.FieldCount == 0)
@@ -348,7 +347,7 @@ namespace SqlServerStandIn
                                 Type(set, i, declared[i]);
                             results.Add((set, set.Rows.Count));
                         } while (reader.NextResult());
-                        affected = Math.Max(reader.RecordsAffected, 0);
+                        var affected = Math.Max(reader.RecordsAffected, 0);
                         if (results.Count == 0 || affected > 0)
                             results.Add((null, affected));
                     }
