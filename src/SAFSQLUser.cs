@@ -63,19 +63,18 @@ namespace SAFSQLServerNET
 
             try
             {
-                SqlDataReader reader =
+                using (SqlDataReader reader =
                     _sqlConnect.ExecuteReader("{call sp_helprotect('" + Quote(tableName) + "','" +
                                               Quote(String.IsNullOrWhiteSpace(userName) ? Name : userName) +
                                               "',NULL,'o')}",
-                        CommandBehavior.SingleResult | CommandBehavior.CloseConnection);
-
+                        CommandBehavior.SingleResult | CommandBehavior.CloseConnection))
                 if (reader.HasRows)
                 {
                     while (reader.Read())
                     {
                         if (((string) reader["ProtectType"]).Equals("Deny", StringComparison.OrdinalIgnoreCase))
                         {
-                            switch ((string)reader["Action"])
+                            switch (((string)reader["Action"]).ToUpperInvariant())
                             {
                                 case "SELECT":
                                     access &= ~AccessTypeEnum.ATREAD;

@@ -187,7 +187,7 @@ namespace SqlServerStandIn
                 Query(connection, $"CREATE TRIGGER {m.Groups[1].Value} AFTER {m.Groups[3].Value} ON {m.Groups[2].Value} BEGIN {Translate(m.Groups[4].Value).TrimEnd(';', ' ')}; END", parameters, results);
             else if ((m = Regex.Match(sql, @"^(GRANT|DENY)\s+(.+?)\s+ON\s+(?:OBJECT::)?(?:dbo\.)?\[?(\w+)\]?\s+TO\s+\[?([^\]\s]+)\]?$", Options)).Success)
             {
-                foreach (var action in m.Groups[2].Value.Split(',').Select(a => a.Trim().ToUpperInvariant()))
+                foreach (var action in m.Groups[2].Value.Split(',').Select(a => CultureInfo.InvariantCulture.TextInfo.ToTitleCase(a.Trim().ToLowerInvariant())))
                 {
                     Run(connection, "DELETE FROM sys.permissions WHERE db = $db AND object = $object AND grantee = $grantee AND action = $action",
                         ("$db", session.Database), ("$object", m.Groups[3].Value), ("$grantee", m.Groups[4].Value), ("$action", action));

@@ -21,12 +21,17 @@ namespace SAFSQLServerNET.Tests
         }
 
         [Fact]
-        public void TableAccessClearsTheBitOfEachDeniedAction()
+        public void TableAccessClearsTheBitOfEachDeniedActionAndFreesItsConnection()
         {
             _db.Execute("DENY INSERT, DELETE ON SAFLocks TO saf");
             _db.Execute("GRANT SELECT ON SAFLocks TO saf");
-            var user = _db.Open().SAFUser;
+            var connect = _db.Open();
+            // One pooled connection, which a reader left open would keep.
+            connect.ConnStringBuilder.MaxPoolSize = 1;
+            connect.ConnStringBuilder.ConnectTimeout = 2;
+            var user = connect.SAFUser;
             Assert.Equal(AccessTypeEnum.ATREAD | AccessTypeEnum.ATUPDATE, user.get_TableAccess("", "SAFLocks"));
+            Assert.Equal(AccessTypeEnum.ATREAD | AccessTypeEnum.ATUPDATE, user.get_TableAccess("saf", "SAFLocks"));
             Assert.Equal(AccessTypeEnum.ATUPDATE_CREATE, user.get_TableAccess("saf", "SAFOption"));
         }
 
