@@ -751,6 +751,24 @@ namespace SAFSQLServerNET
                     }
                 }
             }
+            // SQL Server reads "^" as exclusive or, so a ^ b is written as POWER(a,b). Each operand
+            // is the value, bracket or function call next to the "^", with a leading minus on the
+            // right. Left to right, "a ^ b ^ c" becomes POWER(POWER(a,b),c).
+            for (var i = 1; i < _parseResult.Count - 1; i++)
+            {
+                if (_parseResult[i].ObjType != EvalObjEnum.evalArPow)
+                    continue;
+                int start = i - 1, end = i + 1, depth = 0;
+                while ((depth -= Nesting(_parseResult[start])) > 0)
+                    --start;
+                while (_parseResult[end].ObjType == EvalObjEnum.evalOpUnaryMinus)
+                    ++end;
+                while ((depth += Nesting(_parseResult[end])) > 0)
+                    ++end;
+                _parseResult[i] = new EvalToken(EvalObjEnum.evalFuncComma);
+                _parseResult.Insert(end + 1, new EvalToken(EvalObjEnum.evalpClose));
+                _parseResult.Insert(start, new EvalToken(EvalObjEnum.evalOpSymbol, "POWER("));
+            }
             foreach (var t in _parseResult)
             {
                 // A space is added only between two tokens where the text so far ends in a letter
@@ -762,6 +780,14 @@ namespace SAFSQLServerNET
                     : "") + (t.ObjStr ?? "");
             }
             return result;
+        }
+
+        /// <summary>
+        /// 1 for a token that opens a bracket (a function's ends in "("), -1 for ")", else 0.
+        /// </summary>
+        private static int Nesting(EvalToken token)
+        {
+            return token.ObjType == EvalObjEnum.evalpClose ? -1 : (token.ObjStr ?? "").EndsWith("(") ? 1 : 0;
         }
 
         /// <summary>

@@ -60,6 +60,13 @@ namespace SAFSQLServerNET.Tests
         }
 
         [Fact]
+        public void ExponentBecomesPower()
+        {
+            Assert.Equal("POWER(2,3)*a>1", Sql("2 ^ 3 * a > 1"));
+            Assert.Equal("POWER(POWER((a+1), ABS(b)),-2)=c", Sql("(a + 1) ^ ABS(b) ^ -2 = c"));
+        }
+
+        [Fact]
         public void DoubledQuoteIsOneQuoteInTheLiteral()
         {
             Assert.Equal("Code=N'A''B'", Sql("Code = 'A''B'"));
