@@ -275,6 +275,7 @@ namespace SAFSQLServerNET
                             break;
                         case "TEXT":
                         case "NTEXT":
+                        case "VARCHAR(MAX)":
                         case "NVARCHAR(MAX)":
                             FType = SAFDataType.SAFNVarcharLong;
                             break;

@@ -42,7 +42,7 @@ namespace SAFSQLServerNET.Tests
             foreach (var (name, type) in new[]
             {
                 ("nvarchar(50)", SAFDataType.SAFNVarchar), ("decimal(19, 5)", SAFDataType.SAFCounter), ("NVARCHAR(MAX)", SAFDataType.SAFNVarcharLong),
-                ("varbinary(max)", SAFDataType.SAFBinaryVaryingLong), ("bit", SAFDataType.SAFBoolean), ("smallint", SAFDataType.SAFInt16),
+                ("varbinary(max)", SAFDataType.SAFBinaryVaryingLong), ("varchar(max)", SAFDataType.SAFNVarcharLong), ("bit", SAFDataType.SAFBoolean), ("smallint", SAFDataType.SAFInt16),
                 ("smalldatetime", SAFDataType.SAFDateTime), ("real", SAFDataType.SAFFloat), ("char(3)", SAFDataType.SAFNChar), ("xml", SAFDataType.SAFNChar)
             })
             {
