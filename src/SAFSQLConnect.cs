@@ -96,10 +96,13 @@ namespace SAFSQLServerNET
 
         #region INITIALIZATION AND DESTRUCTION
 
+        // One console listener for all instances, added by the first.
+        private static readonly TextWriterTraceListener Listener = new TextWriterTraceListener(Console.Out);
+
         public SAFSQLConnect()
         {
-            var listener = new TextWriterTraceListener(Console.Out);
-            Debug.Listeners.Add(listener);
+            if (!Debug.Listeners.Contains(Listener))
+                Debug.Listeners.Add(Listener);
         }
 
         # endregion
@@ -261,6 +264,9 @@ namespace SAFSQLServerNET
             }
             catch (Exception)
             {
+                // With no reader to close them, the connection and command are disposed here.
+                conn?.Dispose();
+                cmd?.Dispose();
                 throw;
             }
         }
@@ -575,11 +581,12 @@ namespace SAFSQLServerNET
         }
 
         /// <summary>
-        /// A "General network error" is retried with no limit and no delay; any other SqlException
-        /// stops the loop and is thrown.
+        /// A "General network error" is tried up to three times, one second apart; any other
+        /// SqlException, or the third network error, stops the loop and is thrown.
         /// </summary>
         public bool ExecuteSQL(string sqlString, SQLExecuteEnum options)
         {
+            var tries = 0;
             while (true)
             {
                 try
@@ -588,8 +595,11 @@ namespace SAFSQLServerNET
                 }
                 catch (SqlException ex)
                 {
-                    if (ex.Message.IndexOf("General network error", StringComparison.OrdinalIgnoreCase) >= 0)
+                    if (ex.Message.IndexOf("General network error", StringComparison.OrdinalIgnoreCase) >= 0 && ++tries < 3)
+                    {
+                        System.Threading.Thread.Sleep(1000);
                         continue;
+                    }
                     throw;
                 }
                 break;
@@ -697,7 +707,7 @@ namespace SAFSQLServerNET
             {
                 var res = ExecuteScalar("SELECT OptValue FROM " + table + " WHERE Category = @category AND Name = @name AND IDSAFUser = " + optionUserID,
                     TextParameter("@category", category), TextParameter("@name", name));
-                if (res != null)
+                if (res != null && !(res is DBNull))
                     return res;
             }
 
@@ -716,9 +726,8 @@ namespace SAFSQLServerNET
             if (!userOnly && optionUserID != 0 && safOption.Count == 0)
                 safOption.RowFilter = "Category='" + category + "' AND Name='" + name + "' AND Isnull(IDSAFUser,0) = 0";
 
-            // An empty or whitespace stored value counts as missing and returns defValue. The cast
-            // assumes OptValue is a string and would fail on DBNull.
-            return safOption.Count == 0 || string.IsNullOrWhiteSpace((string)safOption[0]["OptValue"]) ? defValue : safOption[0]["OptValue"];
+            // An empty, whitespace or NULL stored value counts as missing and returns defValue.
+            return safOption.Count == 0 || string.IsNullOrWhiteSpace(Convert.ToString(safOption[0]["OptValue"])) ? defValue : safOption[0]["OptValue"];
         }
 
         private bool SetUniversalOption(ref DataView safOption, string table, int optionUserID, string category, string name, object optValue, bool userOnly = false)
@@ -782,8 +791,9 @@ namespace SAFSQLServerNET
                 safOption[0].EndEdit();
 
                 // The cached row and the table row are updated separately; if this UPDATE fails,
-                // the cache keeps the new value.
-                ExecuteNonQuery("UPDATE " + table + " SET OptValue = @optValue WHERE Category = @category AND Name = @name AND IDSAFUser " + (optionUserID == 0 ? "IS NULL" : "= " + optionUserID),
+                // the cache keeps the new value. The UPDATE targets the row that was changed,
+                // which is the global row when the user has none.
+                ExecuteNonQuery("UPDATE " + table + " SET OptValue = @optValue WHERE Category = @category AND Name = @name AND IDSAFUser " + (safOption[0]["IDSAFUser"] is DBNull ? "IS NULL" : "= " + safOption[0]["IDSAFUser"]),
                     TextParameter("@category", category), TextParameter("@name", name), TextParameter("@optValue", optValue));
             }
 
@@ -976,18 +986,16 @@ namespace SAFSQLServerNET
 
                 // Recomputes the balances, as Update_DCurBalance does.
                 case "Update_DCurPosBalance":
-                    Execute("Update_DCurBalance", null);
-                    return true;
+                    return Execute("Update_DCurBalance", null);
 
                 case "Update_DCurBalance":
                     // Recomputes balances by applying the current mode again with Recompute set to
-                    // true; the "SetBalanceMode" name has no case here, so Execute returns null
-                    // for it.
+                    // true, and reports whether that succeeded; the "SetBalanceMode" name has no
+                    // case here, so Execute returns null for it and this returns false.
                     ISAFParams spmDefault = _parent.newISAFParams();
                     SAFServFunctions.set_ParamsValue(spmDefault, new[] { "Mode" }, Execute("BalanceMode", null));
                     SAFServFunctions.set_ParamsValue(spmDefault, new[] { "Recompute" }, true);
-                    Execute("SetBalanceMode", spmDefault);
-                    return true;
+                    return Execute("SetBalanceMode", spmDefault) is true;
 
                 case "BalanceMode":
                     // check if DCurBalanceStore is a Table or a View

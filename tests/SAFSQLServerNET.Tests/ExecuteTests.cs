@@ -40,11 +40,11 @@ namespace SAFSQLServerNET.Tests
         }
 
         [Fact]
-        public void BalanceUpdatesReturnTrue()
+        public void BalanceUpdatesFailWithoutSetBalanceMode()
         {
             var connect = _db.Open();
-            Assert.Equal(true, connect.Execute("Update_DCurBalance", null));
-            Assert.Equal(true, connect.Execute("Update_DCurPosBalance", null));
+            Assert.Equal(false, connect.Execute("Update_DCurBalance", null));
+            Assert.Equal(false, connect.Execute("Update_DCurPosBalance", null));
         }
     }
 }

@@ -24,6 +24,10 @@ namespace SAFSQLServerNET.Tests
             Assert.Equal("none", connect.GetOption(_db.UserID, "Grid", "Rows", "none", true));
             Assert.Equal(1, _db.Count("SAFOption", "IDSAFUser IS NULL AND Name = 'Rows' AND OptValue = '20'"));
             Assert.Equal(1, _db.Count("SAFOption", "IDSAFUser = @p0 AND Name = 'Color' AND OptValue = 'red'", _db.UserID));
+
+            // With no own row, the user's value goes to the global row.
+            connect.SetOption(_db.UserID, "Grid", "Rows", "25");
+            Assert.Equal(1, _db.Count("SAFOption", "IDSAFUser IS NULL AND Name = 'Rows' AND OptValue = '25'"));
         }
 
         [Fact]
