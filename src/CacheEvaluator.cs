@@ -569,8 +569,8 @@ namespace SAFSQLServerNET
                                     case EvalObjEnum.evalFuncAvg:
                                     case EvalObjEnum.evalFuncCount:
                                     case EvalObjEnum.evalFuncMin:
-                                    case EvalObjEnum.evalfuncMax:
-                                    case EvalObjEnum.evalFuncInsul:
+                                    case EvalObjEnum.evalFuncMax:
+                                    case EvalObjEnum.evalFuncIsNull:
                                     case EvalObjEnum.evalFuncMonth:
                                     case EvalObjEnum.evalFuncYear:
                                     case EvalObjEnum.evalFuncCStr:
@@ -968,7 +968,7 @@ namespace SAFSQLServerNET
                     if (expr.Substring(pos, 7).Equals("ISNULL(", StringComparison.OrdinalIgnoreCase))
                     {
                         pos = pos + 6;
-                        return EvalObjEnum.evalFuncInsul;
+                        return EvalObjEnum.evalFuncIsNull;
                     }
                     if (expr.Substring(pos, 4).Equals("INT(", StringComparison.OrdinalIgnoreCase))
                     {
@@ -1006,7 +1006,7 @@ namespace SAFSQLServerNET
                     if (expr.Substring(pos, 4).Equals("MAX(", StringComparison.OrdinalIgnoreCase))
                     {
                         pos = pos + 3;
-                        return EvalObjEnum.evalfuncMax;
+                        return EvalObjEnum.evalFuncMax;
                     }
 
                     if (expr.Substring(pos, 4).Equals("MIN(", StringComparison.OrdinalIgnoreCase))
@@ -1151,7 +1151,7 @@ namespace SAFSQLServerNET
                 case EvalObjEnum.evalFuncIsNumeric:
                 case EvalObjEnum.evalFuncLtrim:
                 case EvalObjEnum.evalFuncRtrim:
-                case EvalObjEnum.evalFuncInsul:
+                case EvalObjEnum.evalFuncIsNull:
                 case EvalObjEnum.evalFuncCCur:
                 case EvalObjEnum.evalFuncCDbl:
                 case EvalObjEnum.evalFuncCDec:
