@@ -37,7 +37,7 @@ namespace SAFSQLServerNET
 
         public string Name { get; private set; }
 
-        public SAFTypeLib.ISAFObject get_User(string pName = "")
+        public ISAFObject get_User(string pName = "")
         {
             throw new NotImplementedException();
         }
@@ -100,7 +100,7 @@ namespace SAFSQLServerNET
             return access;
         }
 
-        public void set_TableAccess(string pUserName, string pTableName, AccessTypeEnum __MIDL_0081)
+        public void set_TableAccess(string pUserName, string pTableName, AccessTypeEnum access)
         {
             throw new NotImplementedException();
         }
@@ -116,7 +116,7 @@ namespace SAFSQLServerNET
             throw new NotImplementedException();
         }
 
-        public void set_Groups(string pUserName, object __MIDL_0083)
+        public void set_Groups(string pUserName, object groups)
         {
             throw new NotImplementedException();
         }
