@@ -12,7 +12,7 @@ namespace SAFSQLServerNET
         public CacheEvaluator()
         {
             _parseResult = new List<EvalToken>();
-            _stack = new System.Collections.Generic.Stack<object>();
+            _stack = new Stack<object>();
         }
 
         public string ErrMsg => _errMsg;
@@ -1245,7 +1245,7 @@ namespace SAFSQLServerNET
         }
 
 
-        private readonly System.Collections.Generic.Stack<object> _stack;
+        private readonly Stack<object> _stack;
         private List<EvalToken> _parseResult;
         private string _errMsg = "";
 

@@ -12,7 +12,7 @@ namespace SAFSQLServerNET
     {
         // Boolean Attributes
         private Dictionary<ISAFFieldAttributeEnum, bool> _boolAttributes;
-        private SAFTypeLib.ISAFProperty _linkProperty;
+        private ISAFProperty _linkProperty;
 
         // String Attributes
         private string _copyLinkField = "";
@@ -46,7 +46,7 @@ namespace SAFSQLServerNET
         }
 
         /// <inheritdoc />
-        public SAFTypeLib.ISAFProperty LinkProperty
+        public ISAFProperty LinkProperty
         {
             // The getter never returns null. It creates an empty SAFSQLProperty on first read, so
             // a clone made after such a read also copies that property.

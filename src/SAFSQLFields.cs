@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.InteropServices;
 using SAFTypeLib;
 
 namespace SAFSQLServerNET
@@ -34,7 +35,7 @@ namespace SAFSQLServerNET
         }
 
         /// <inheritdoc />
-        public SAFTypeLib.ISAFField this[object index]
+        public ISAFField this[object index]
         {
             get
             {
@@ -43,13 +44,13 @@ namespace SAFSQLServerNET
                 // With the NoFieldCheck attribute set, a missing name returns null instead of
                 // throwing.
                 if (_noFieldCheck) return null;
-                throw new System.Runtime.InteropServices.COMException(
+                throw new COMException(
                     $"{index}: {SQLGlobals.ErrMessage("FieldNotFound")}", -2147220883);
             }
         }
 
         /// <inheritdoc />
-        public SAFTypeLib.ISAFField Add(ref SAFTypeLib.ISAFField field)
+        public ISAFField Add(ref ISAFField field)
         {
             // The field's Name is the key. A second field whose name differs only in case throws
             // ArgumentException.
@@ -66,7 +67,7 @@ namespace SAFSQLServerNET
         }
 
         /// <inheritdoc />
-        public SAFTypeLib.ISAFFields Clone()
+        public ISAFFields Clone()
         {
             // Each field is cloned under its own Name but stored under the old key. These differ
             // only by case, because Add keys by Name.
@@ -100,7 +101,7 @@ namespace SAFSQLServerNET
         }
 
         /// <inheritdoc />
-        public SAFTypeLib.ISAFField newField()
+        public ISAFField newField()
         {
             // The new field is not added to this collection; pass it to Add.
             return new SAFSQLField();

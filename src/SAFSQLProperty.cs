@@ -3,7 +3,7 @@ using SAFTypeLib;
 
 namespace SAFSQLServerNET
 {
-    public class SAFSQLProperty: SAFTypeLib.ISAFProperty, ICloneable
+    public class SAFSQLProperty: ISAFProperty, ICloneable
     {
         public SAFSQLProperty()
         {
