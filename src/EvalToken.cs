@@ -81,19 +81,19 @@ namespace SAFSQLServerNET
                         // "s" format gives culture-independent yyyy-MM-ddTHH:mm:ss text.
                         if (DateVal.Year > 1900) 
                             return "N'" + DateVal.ToString("s") + "'"; // ISO 8601
-                        DateTime DtParsed;
+                        DateTime parsed;
                         // The patterns are tried in order, so an ambiguous value such as
                         // 03/04/yyyy is read month-first. The day-first patterns only match when
                         // the first part cannot be a month, or when the year has two digits. A
                         // two-digit year is expanded by the invariant calendar's two-digit-year
                         // rule.
                         if (DateTime.TryParseExact(ObjVal, "MM/dd/yyyy", CultureInfo.InvariantCulture,
-                                        DateTimeStyles.None, out DtParsed) ||
+                                        DateTimeStyles.None, out parsed) ||
                             DateTime.TryParseExact(ObjVal, "dd/MM/yyyy", CultureInfo.InvariantCulture,
-                                        DateTimeStyles.None, out DtParsed) ||
+                                        DateTimeStyles.None, out parsed) ||
                             DateTime.TryParseExact(ObjVal, "dd/MM/yy", CultureInfo.InvariantCulture,
-                                        DateTimeStyles.None, out DtParsed))
-                            return "N'" + DtParsed.ToString("s") + "'"; // ISO 8601
+                                        DateTimeStyles.None, out parsed))
+                            return "N'" + parsed.ToString("s") + "'"; // ISO 8601
                         // Reached only when no pattern matched, so the raw text is quoted and
                         // escaped as given.
                         return "N'" + EscapeLiteral(ObjVal) + "'"; // Dates here aren't cast properly; Might cause failure. 
@@ -219,7 +219,7 @@ namespace SAFSQLServerNET
                     // Any token type not listed here ends expression building with an exception
                     // rather than emitting partial SQL.
                     default:
-                        throw new SAFSQLException(unchecked((SAFServerErrorEnum)(int)0x8004026A),
+                        throw new SAFSQLException(unchecked((SAFServerErrorEnum)0x8004026A),
                             "Bad token in MakeExpression()");
                 }
             }
