@@ -23,7 +23,7 @@ namespace SAFSQLServerNET
         private string _user;
         private string _info;
         private bool _exclusiveOpen;
-        private SQLVersion _SQLVersion;
+        private SQLVersion _sqlVersion;
         private SAFSQLUser _safUser;
         private bool _windowsAuthentication;
         private bool _useReferentialIntegrity;
@@ -316,8 +316,7 @@ namespace SAFSQLServerNET
                 da.Fill(dt);
                 // The view wraps the table that is disposed in finally; disposing a DataTable does
                 // not clear its rows, so the view stays usable.
-                DataView dv = new DataView(dt);
-                return dv;
+                return new DataView(dt);
             }
             catch (Exception)
             {
@@ -381,8 +380,7 @@ namespace SAFSQLServerNET
                 _info = info;
                 _exclusiveOpen = exclusiveOpen;
 
-                var server = dataSource;
-                if (server.IndexOf("\\", StringComparison.Ordinal) >= 0)
+                if (dataSource.IndexOf("\\", StringComparison.Ordinal) >= 0)
                 {
                     // The part after the last backslash is the database and everything before it
                     // is the server, so "srv\inst\db" gives server "srv\inst" and database "db".
@@ -452,29 +450,29 @@ namespace SAFSQLServerNET
                 // default, which is SQL2000.
                 if (sqlVersion.IndexOf("SQL Server  2000", StringComparison.OrdinalIgnoreCase) >= 0 ||
                     sqlVersion.IndexOf("SQL Server 2000", StringComparison.OrdinalIgnoreCase) >= 0)
-                    _SQLVersion = SQLVersion.SQL2000;
+                    _sqlVersion = SQLVersion.SQL2000;
 
                 else if (sqlVersion.IndexOf("SQL Server 2005", StringComparison.OrdinalIgnoreCase) >= 0)
-                    _SQLVersion = SQLVersion.SQL2005;
+                    _sqlVersion = SQLVersion.SQL2005;
 
                 else if (sqlVersion.IndexOf("SQL Server 2008", StringComparison.OrdinalIgnoreCase) >= 0)
-                    _SQLVersion = SQLVersion.SQL2008;
+                    _sqlVersion = SQLVersion.SQL2008;
 
                 else if (sqlVersion.IndexOf("SQL Server 2012", StringComparison.OrdinalIgnoreCase) >= 0)
-                    _SQLVersion = SQLVersion.SQL2012;
+                    _sqlVersion = SQLVersion.SQL2012;
 
                 else if (sqlVersion.IndexOf("SQL Server 2014", StringComparison.OrdinalIgnoreCase) >= 0)
-                    _SQLVersion = SQLVersion.SQL2014;
+                    _sqlVersion = SQLVersion.SQL2014;
 
                 else if (sqlVersion.IndexOf("SQL Server 2016", StringComparison.OrdinalIgnoreCase) >= 0)
-                    _SQLVersion = SQLVersion.SQL2016;
+                    _sqlVersion = SQLVersion.SQL2016;
 
                 else if (sqlVersion.IndexOf("SQL Azure", StringComparison.OrdinalIgnoreCase) >= 0)
-                    _SQLVersion = SQLVersion.SQLAzure;
+                    _sqlVersion = SQLVersion.SQLAzure;
 
                 // we need compatibility level 9.0 (2005) for the filtered indexes and other options
 
-                if (_SQLVersion != SQLVersion.SQL2000)
+                if (_sqlVersion != SQLVersion.SQL2000)
                 {
                     int compatibility = ExecuteScalarInt(@"SELECT COMPATIBILITY_LEVEL
                                                 FROM sys.databases
@@ -807,7 +805,7 @@ namespace SAFSQLServerNET
 
         public object Execute(string name, ISAFParams pParams)
         {
-            int logCounter;
+            int tries;
 
             switch (name)
             {
@@ -817,7 +815,7 @@ namespace SAFSQLServerNET
                 case "ExclusiveOpenPossible":
 
                     // on re-tries, wait for 1 second
-                    for (logCounter = 0; logCounter < 3; logCounter++)
+                    for (tries = 0; tries < 3; tries++)
                     {
                         #region LoggedInUsers
                         using (SqlConnection conn = new SqlConnection(ConnStringBuilder.ConnectionString))
@@ -859,7 +857,7 @@ namespace SAFSQLServerNET
 
                     // After a break the counter is below 3; if all three tries fail, the loop ends
                     // at 3 and false is returned.
-                    return logCounter < 3;
+                    return tries < 3;
 
                 case "BeginLog":
 
@@ -878,8 +876,8 @@ namespace SAFSQLServerNET
                         return false;
 
                     var description = "";
-                    var name2 = "";
-                    var DocNo = "";
+                    var logName = "";
+                    var otherDescriptions = "";
                     var logAction = default(LogActionEnum);
                     var logID = 0;
                     var logDocDate = DateTime.MinValue;
@@ -913,15 +911,15 @@ namespace SAFSQLServerNET
                             if (logDocDate == DateTime.MinValue)
                                 logDocDate = li.DocDate;
 
-                            if (string.IsNullOrWhiteSpace(name2))
-                                name2 = li.Name;
+                            if (string.IsNullOrWhiteSpace(logName))
+                                logName = li.Name;
                         }
                         else
                         {
                             // Entries for other SAF types only add their descriptions, which are
                             // appended after the main description.
                             if (!string.IsNullOrWhiteSpace(li.Desc))
-                                DocNo = DocNo + (string.IsNullOrWhiteSpace(DocNo) ? "" : "\r\n") + li.Desc.Trim();
+                                otherDescriptions = otherDescriptions + (string.IsNullOrWhiteSpace(otherDescriptions) ? "" : "\r\n") + li.Desc.Trim();
                         }
                     }
 
@@ -950,23 +948,23 @@ namespace SAFSQLServerNET
                             if (logDocDate == DateTime.MinValue)
                                 logDocDate = (DateTime)doc.get_Field("DocDate");
 
-                            if (string.IsNullOrWhiteSpace(name2))
-                                name2 = (string)doc.get_Field("SourceDocNo");
+                            if (string.IsNullOrWhiteSpace(logName))
+                                logName = (string)doc.get_Field("SourceDocNo");
                         }
 
-                        else if (SQLGlobals.BoolParam(_parent.TableInfos, _logSAFType, "isRegister") && string.IsNullOrWhiteSpace(name2))
-                            name2 = (string)doc.get_Field("Code");
+                        else if (SQLGlobals.BoolParam(_parent.TableInfos, _logSAFType, "isRegister") && string.IsNullOrWhiteSpace(logName))
+                            logName = (string)doc.get_Field("Code");
                     }
 
                     // add note and description (out of notes) if available and log the action
 
-                    if (!string.IsNullOrWhiteSpace(DocNo))
-                        description = description + (string.IsNullOrWhiteSpace(description) ? "" : "\r\n") + DocNo;
+                    if (!string.IsNullOrWhiteSpace(otherDescriptions))
+                        description = description + (string.IsNullOrWhiteSpace(description) ? "" : "\r\n") + otherDescriptions;
 
                     if (!string.IsNullOrWhiteSpace(SQLGlobals.StringParam(pParams, "Description")))
                         description = description + (string.IsNullOrWhiteSpace(description) ? "" : "\r\n") + SQLGlobals.StringParam(pParams, "Description").Trim();
 
-                    WriteLog(logAction, _logSAFType, logID, description.Trim(), name2, (int)logDocDate.ToOADate());
+                    WriteLog(logAction, _logSAFType, logID, description.Trim(), logName, (int)logDocDate.ToOADate());
 
                     break;
                 case "RollbackLog":
