@@ -483,10 +483,10 @@ namespace SAFSQLServerNET
                         // IsToken checks for a keyword or a function name at chPos. When one is
                         // found it moves chPos to the keyword's last character, and the ++chPos at
                         // the end of the loop steps past it.
-                        var token1 = IsToken(sExpression, ref chPos);
-                        if (token1 != EvalObjEnum.End)
+                        var keyword = IsToken(sExpression, ref chPos);
+                        if (keyword != EvalObjEnum.End)
                         {
-                            st = new EvalToken(token1);
+                            st = new EvalToken(keyword);
                             // After a value, a keyword is treated as a binary operator (AND, OR,
                             // LIKE, IS, BETWEEN, IN) and goes through the same precedence handling
                             // as the other operators.
@@ -509,7 +509,7 @@ namespace SAFSQLServerNET
                                 {
                                     _parseResult.Add(st);
                                 }
-                                if (token1 == EvalObjEnum.evalOpIn)
+                                if (keyword == EvalObjEnum.evalOpIn)
                                 {
                                     state = StateEnum.StateInlist;
                                 }
